@@ -15,6 +15,7 @@ using System.ComponentModel;
 using System.Net.NetworkInformation;
 using System.Linq;
 using _500082_MarsDataDownloadTool.Properties;
+using HtmlDocument = HtmlAgilityPack.HtmlDocument;
 
 namespace _500082_MarsDataDownloadTool
 {
