@@ -144,7 +144,14 @@ namespace _500082_MarsDataDownloadTool
             lock (Sync)
             {
                 BytesRemaining -= size;
-                File.AppendAllText(@"c:\fenmelin\log.txt", $"Zip File Added {size} Remaining {BytesRemaining}" + Environment.NewLine);
+                try
+                {
+                    File.AppendAllText(@"c:\fenmelin\log.txt", $"Zip File Added {size} Remaining {BytesRemaining}" + Environment.NewLine);
+                }
+                catch (IOException)
+                {
+                    // No log is written where its folder does not exist.
+                }
             }
         }
 
@@ -508,12 +515,16 @@ namespace _500082_MarsDataDownloadTool
                 // "skip".
                 return null;
             }
+            finally
+            {
+                client.Dispose();
+            }
             return doc.DocumentNode;
         }
 
         private bool validIp(string input)
         {
-            Regex regex = new Regex(@"(?:^|\s)((?:25[0-5]|2[0-4]\d|[01]?\d\d?)\.(?:25[0-5]|2[0-4]\d|[01]?\d\d?)\.(?:25[0-5]|2[0-4]\d|[01]?\d\d?)\.(?:25[0-5]|2[0-4]\d|[01]?\d\d?))(?::(\d{2,5}))?(?:\s|$)");
+            Regex regex = new Regex(@"^((?:25[0-5]|2[0-4]\d|[01]?\d\d?)\.(?:25[0-5]|2[0-4]\d|[01]?\d\d?)\.(?:25[0-5]|2[0-4]\d|[01]?\d\d?)\.(?:25[0-5]|2[0-4]\d|[01]?\d\d?))(?::(6553[0-5]|655[0-2]\d|65[0-4]\d\d|6[0-4]\d{3}|[1-5]\d{4}|\d{2,4}))?$");
 
             return regex.IsMatch(input);
         }

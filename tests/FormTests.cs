@@ -42,8 +42,12 @@ namespace _500082_MarsDataDownloadTool.Tests
                 driver.Click("downloadButton");
                 driver["IpAddressTextBox"].Text = "999.1.1.1";
                 driver.Click("downloadButton");
+                driver["IpAddressTextBox"].Text = "Mars 127.0.0.1";
+                driver.Click("downloadButton");
+                driver["IpAddressTextBox"].Text = "127.0.0.1:99999";
+                driver.Click("downloadButton");
 
-                Assert.Equal(new[] { "Invalid Ip Address", "Invalid Ip Address" }, driver.Captions);
+                Assert.Equal(new[] { "Invalid Ip Address", "Invalid Ip Address", "Invalid Ip Address", "Invalid Ip Address" }, driver.Captions);
                 Assert.False(driver["cancelButton"].Visible);
                 Assert.False(driver["downloadProgressBar"].Visible);
                 Assert.True(driver["downloadButton"].Enabled);
