@@ -15,7 +15,7 @@ namespace _500082_MarsDataDownloadTool.Tests
     /// <summary>
     /// Download Files and Cancel against the Mars device stand-in (stubs/mars-device.sh), run from a
     /// temporary working folder. The tests run with MONO_IOMAP=all, which reads the log path
-    /// c:\fenmelin\log.txt as a folder that the working folder lacks, as on a machine without it.
+    /// c:\fenmelin\log.txt as c:/fenmelin/log.txt, a folder the working folder lacks, as on a machine without it.
     /// </summary>
     public class DownloadTests : IDisposable
     {
