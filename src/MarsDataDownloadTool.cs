@@ -53,7 +53,7 @@ namespace _500082_MarsDataDownloadTool
         {
             try
             {
-                var responseFileName = Path.GetFileName(url.ToString());
+                var responseFileName = Path.GetFileName(url);
                 if (url.EndsWith(".json"))
                 {
                     // Only .json and .png links are fetched, and they are saved under a changed
@@ -84,7 +84,7 @@ namespace _500082_MarsDataDownloadTool
                     // The completion handler is attached before the download starts and does the
                     // zipping. It adds the finished file to the internal zip and then deletes the
                     // local copy, so successful downloads do not pile up on disk.
-                    client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadFileCompleted(Path.Combine(localDir, responseFileName), path, zipname, ct));
+                    client.DownloadFileCompleted += DownloadFileCompleted(Path.Combine(localDir, responseFileName), path, zipname, ct);
                     await client.DownloadFileTaskAsync(url, Path.Combine(localDir, responseFileName));
                 }
             }
@@ -242,7 +242,7 @@ namespace _500082_MarsDataDownloadTool
                 // produce the same name.
                 string userZipName = String.Format("{0}_{1}_{2}_{3}_{4}_{5}.zip",
                         zipFileName, time.Year, time.Month, time.Day, time.Hour, time.Minute);
-                string internalZip = String.Format("SupportFiles.zip"); //zip file created by service
+                string internalZip = "SupportFiles.zip"; //zip file created by service
 
                 // Delete the zip file if it exists
                 File.Delete(internalZip);
@@ -268,7 +268,7 @@ namespace _500082_MarsDataDownloadTool
                         {
                             if (cts.IsCancellationRequested)
                             {
-                                statusLabel.Text = String.Format("Operation Cancelled");
+                                statusLabel.Text = "Operation Cancelled";
                                 break;
                             }
 
@@ -322,7 +322,7 @@ namespace _500082_MarsDataDownloadTool
                 {
                     try
                     {
-                        statusLabel.Text = String.Format("Operation Cancelled");
+                        statusLabel.Text = "Operation Cancelled";
                     }
                     catch (Exception ex)
                     {
@@ -486,7 +486,7 @@ namespace _500082_MarsDataDownloadTool
         {
             try
             {
-                var responseFileName = Path.GetFileName(url.ToString()); ;
+                var responseFileName = Path.GetFileName(url.ToString());
                 responseFileName = responseFileName.Replace(".json", ".ato1");
                 responseFileName = responseFileName.Replace(".png", ".ato2");
 
@@ -529,7 +529,7 @@ namespace _500082_MarsDataDownloadTool
             return regex.IsMatch(input);
         }
 
-        private async void IpAddressTextBox_TextChanged(object sender, EventArgs e)
+        private void IpAddressTextBox_TextChanged(object sender, EventArgs e)
         {
             var tb = (TextBox)sender;
             if (validIp(tb.Text))
