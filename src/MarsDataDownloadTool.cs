@@ -422,14 +422,14 @@ namespace _500082_MarsDataDownloadTool
 
             Uri URL = new Uri(url);
 
-            var documentNode = new List<HtmlNode>() { LoadHtmlDocument(URL) };
+            var documentNode = LoadHtmlDocument(URL);
 
             //return if no document node (error) 
-            if (documentNode.Count < 1 || documentNode[0] == null)
+            if (documentNode == null)
             {
                 return images;
             }
-            var hyperlinks = documentNode[0].SelectNodes("//a");
+            var hyperlinks = documentNode.SelectNodes("//a");
             if (hyperlinks == null)
             {
                 return images;
@@ -447,14 +447,14 @@ namespace _500082_MarsDataDownloadTool
                     // The URL is built by plain concatenation, so url must end in '/' (marsurl
                     // does) and the link text must be the folder name relative to it.
                     Uri childURL = new Uri(url + hltag.InnerText);
-                    var docDay = new List<HtmlNode>() { LoadHtmlDocument(childURL) };
+                    var docDay = LoadHtmlDocument(childURL);
 
                     //skip day if no document node (error)
-                    if (docDay.Count < 1 || docDay[0] == null)
+                    if (docDay == null)
                     {
                         continue;   //next day
                     }
-                    var htmlCollectionDay = docDay[0].SelectNodes("//a");
+                    var htmlCollectionDay = docDay.SelectNodes("//a");
                     if (htmlCollectionDay == null)
                     {
                         continue;   //next day
