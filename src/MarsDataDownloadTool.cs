@@ -1,5 +1,4 @@
 using System;
-using System.Linq.Expressions;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Net;
@@ -32,8 +31,8 @@ namespace _500082_MarsDataDownloadTool
 
             try
             {
-                maxZipFileSizeMb = _500082_MarsDataDownloadTool.Properties.Settings.Default.MaxZipSizeMb;
-                maxTotalFileSizeMb = _500082_MarsDataDownloadTool.Properties.Settings.Default.MaxTotalSizeMb;
+                maxZipFileSizeMb = Settings.Default.MaxZipSizeMb;
+                maxTotalFileSizeMb = Settings.Default.MaxTotalSizeMb;
             }
             catch (Exception)
             {
@@ -297,7 +296,7 @@ namespace _500082_MarsDataDownloadTool
                 {
                     try
                     {
-                        System.IO.Directory.Delete(day, true);
+                        Directory.Delete(day, true);
                     }
                     catch (Exception ex)
                     {
@@ -494,7 +493,7 @@ namespace _500082_MarsDataDownloadTool
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine(ex.Message);
+                Console.WriteLine(ex.Message);
             }
         }
 
